@@ -1,6 +1,6 @@
 /* Stand-in for the game runtime resources/boom_boom_rocket.exe, a host program that is not
  * rebuilt here. It is native, so Mono sees its real path as MainModule.FileName, and it keeps
- * running until it is closed (SIGTERM, as Mono's CloseMainWindow sends), at most five minutes.
+ * running until it is closed (Process.CloseMainWindow ends it), at most five minutes.
  * Build: gcc -o boom_boom_rocket.exe boom_boom_rocket.c */
 #include <stdio.h>
 #include <unistd.h>

@@ -151,27 +151,29 @@ namespace Bbr.Setup
 
         private async Task Check()
         {
-            string feed = ConfigurationManager.AppSettings["UpdateFeed"];
             Dictionary<string, object> release = null;
-            if (!string.IsNullOrWhiteSpace(feed))
+            try
             {
-                try
+                // The feed is read off the UI thread, so the window stays responsive. The setting
+                // is read from the exe's .config each time.
+                release = await Task.Run(delegate
                 {
-                    // The feed is read off the UI thread, so the window stays responsive.
-                    release = await Task.Run(delegate
+                    KeyValueConfigurationElement feed = ConfigurationManager.OpenExeConfiguration(
+                        ConfigurationUserLevel.None).AppSettings.Settings["UpdateFeed"];
+                    if (feed == null || string.IsNullOrWhiteSpace(feed.Value))
                     {
-                        using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
-                        {
-                            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
-                                client.DownloadString(feed));
-                        }
-                    });
-                }
-                catch (Exception error) when (error is WebException || error is ArgumentException
-                    || error is InvalidOperationException || error is NotSupportedException
-                    || error is UriFormatException)
-                {
-                }
+                        return null;
+                    }
+                    using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
+                    {
+                        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                            client.DownloadString(feed.Value));
+                    }
+                });
+            }
+            catch (Exception)
+            {
+                // No setting, no answer or no document: the check could not be made.
             }
             if (IsDisposed)
             {
