@@ -42,6 +42,41 @@ namespace Bbr.Tests
         }
 
         [Fact]
+        public void TheSetupWindowOpensWithTheInstallsState()
+        {
+            using (var fresh = new TestInstall(false))
+            using (var ready = new TestInstall())
+            using (var unplugged = new TestInstall())
+            {
+                TestPackage.Write(Path.Combine(fresh.Root, "rock.pkg"), TestPackage.Dlc, Songs);
+                File.WriteAllText(Path.Combine(unplugged.Game.Resources, "userdata-location.txt"), "/unplugged");
+                Assert.StartsWith("Choose your original package to start.", SetupStatus(fresh.Game, false, null));
+                Assert.StartsWith("Game ready. Re-import your package", SetupStatus(ready.Game, true, null));
+                Assert.Equal("Your save folder is not available.", SetupStatus(unplugged.Game, true, "Your save folder is not available."));
+            }
+        }
+
+        // Opens the setup window as Program does (first run, or --setup, with its notice) and
+        // returns its status line; Play is enabled only for a ready install.
+        static string SetupStatus(PortableGame game, bool rerun, string notice)
+        {
+            string status = null;
+            OnUiThread(async delegate
+            {
+                using (var form = new ImportForm(game, false, null, false, rerun) { Notice = notice })
+                {
+                    form.Show();
+                    Label line = form.Controls.OfType<Label>().Single(l => l.Location == new Point(167, 676));
+                    for (int wait = 0; line.Text.Length == 0 && wait < 200; wait++) await Task.Delay(50);
+                    await Task.Delay(100);
+                    status = line.Text;
+                    Assert.Equal(game.Ready(), form.Controls.OfType<LauncherButton>().Single(b => b.Text == "Play").Enabled);
+                }
+            });
+            return status;
+        }
+
+        [Fact]
         public void DlcChosenBeforeTheGameIsHeld()
         {
             using (var install = new TestInstall(false))

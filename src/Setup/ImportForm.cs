@@ -556,6 +556,8 @@ namespace Bbr.Setup
             {
                 return;
             }
+            // The buttons start as the install allows, so Play is enabled on a ready install.
+            SetBusy(false);
             // A notice takes priority over the ready message. When the game is ready, nothing else
             // runs that could overwrite it.
             if (Notice != null && !manage)
