@@ -437,7 +437,7 @@ namespace Bbr.Setup
             button.Location = new Point(x, y);
             button.Size = new Size(width, 44);
             button.FlatStyle = FlatStyle.Flat;
-            button.ForeColor = Color.FromArgb(42, 219, 255);
+            button.ForeColor = LauncherTheme.Cyan;
             Controls.Add(button);
         }
 

@@ -17,7 +17,7 @@ namespace Bbr.Setup
         internal static readonly string[] RequiredAssets = { "default.xex" };
 
         // The only default.xex revision the runtime supports.
-        const string SupportedXexSha256 = "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B";
+        internal const string SupportedXexSha256 = "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B";
 
         // Version 1: the main-menu entry for DLC reads "Download Content". The replacement is
         // padded with U+0000 to the label's length, so nothing in the file moves.

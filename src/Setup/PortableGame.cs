@@ -306,7 +306,7 @@ namespace Bbr.Setup
             {
                 var m = json.Deserialize<ImportManifest>(File.ReadAllText(ManifestPath));
                 return m != null && m.schema == 1 &&
-                    m.xexSha256 == "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B" &&
+                    m.xexSha256 == InstallEngine.SupportedXexSha256 &&
                     InstallEngine.RequiredAssets.All(p => File.Exists(Path.Combine(Assets, p)));
             }
             catch (IOException) { return false; }
@@ -326,7 +326,7 @@ namespace Bbr.Setup
                     using (var sha = System.Security.Cryptography.SHA256.Create())
                     {
                         string hash = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
-                        if (hash != "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B")
+                        if (hash != InstallEngine.SupportedXexSha256)
                             throw new InvalidDataException(
                                 "Unsupported Boom Boom Rocket executable revision. Your installed game has not been changed.");
                     }
@@ -407,7 +407,7 @@ namespace Bbr.Setup
                 {
                     var manifest = json.Deserialize<ImportManifest>(File.ReadAllText(ManifestPath));
                     if (manifest != null && manifest.schema == 1 &&
-                        manifest.xexSha256 == "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B") return manifest;
+                        manifest.xexSha256 == InstallEngine.SupportedXexSha256) return manifest;
                 }
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }
@@ -421,7 +421,7 @@ namespace Bbr.Setup
             return new ImportManifest
             {
                 schema = 1,
-                xexSha256 = "B1BC45589CEC79E375E23FC48C122FA5902A2DFD6E3C9C765064DCD9E1A8709B",
+                xexSha256 = InstallEngine.SupportedXexSha256,
                 assetPatchVersion = AssetPatchVersion
             };
         }
@@ -771,7 +771,7 @@ namespace Bbr.Setup
 
             var manifest = CurrentManifest();
             // Only already-imported games with a different patch version are re-patched.
-            if (manifest.assetPatchVersion != 1)
+            if (manifest.assetPatchVersion != AssetPatchVersion)
                 AdoptUpgrade(report, cancel);
         }
 
