@@ -882,7 +882,7 @@ namespace Bbr.Setup
                 if (valid && !IsDisposed && !closeRequested)
                 {
                     pendingDlc = path;
-                    selectedDlc.Text = "Selected DLC: " + System.IO.Path.GetFileName(path);
+                    selectedDlc.Text = "Selected DLC: " + Path.GetFileName(path);
                     skipDlc.Visible = true;
                     choices.Visible = false;
                     status.Text = "DLC selected. Choose your game package to import both, then click Play.";

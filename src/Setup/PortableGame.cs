@@ -93,8 +93,8 @@ namespace Bbr.Setup
 
         static bool SamePath(string a, string b)
         {
-            string x = Path.GetFullPath(a).TrimEnd('\\');
-            return string.Equals(x, Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'),
+                StringComparison.OrdinalIgnoreCase);
         }
 
         static bool Inside(string path, string folder)
@@ -323,7 +323,7 @@ namespace Bbr.Setup
                 if (!dlc)
                 {
                     var data = package.ReadFile("default.xex");
-                    using (var sha = System.Security.Cryptography.SHA256.Create())
+                    using (var sha = SHA256.Create())
                     {
                         string hash = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
                         if (hash != InstallEngine.SupportedXexSha256)
@@ -472,7 +472,6 @@ namespace Bbr.Setup
             WriteJson(JournalPath, journal);
             try
             {
-                backup = 0;
                 foreach (var move in journal.moves)
                 {
                     string target = Paths.Child(Resources, move.target);
