@@ -160,31 +160,31 @@ namespace Bbr.Setup
                     report(10, "Copying saves and user data to the new folder...");
                     // The copy goes to a sibling of the target, so the final Move is a rename on
                     // the same drive and the target name never holds a partial copy.
-                    string parent = folder + ".copy-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                    Paths.CheckParents(parent);
+                    string copy = folder + ".copy-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    Paths.CheckParents(copy);
                     try
                     {
-                        Directory.CreateDirectory(parent);
+                        Directory.CreateDirectory(copy);
                         foreach (string file in Directory.EnumerateFiles(old))
                         {
                             cancel.ThrowIfCancellationRequested();
-                            File.Copy(file, Path.Combine(parent, Path.GetFileName(file)), false);
+                            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)), false);
                         }
                         foreach (string directory in Directory.EnumerateDirectories(old))
                         {
                             // The cache folder is not copied.
                             if (Path.GetFileName(directory).Equals("cache", StringComparison.OrdinalIgnoreCase))
                                 continue;
-                            CopyTree(directory, Path.Combine(parent, Path.GetFileName(directory)), cancel);
+                            CopyTree(directory, Path.Combine(copy, Path.GetFileName(directory)), cancel);
                         }
                         cancel.ThrowIfCancellationRequested();
                         // If the target folder already exists it is empty.
                         if (Directory.Exists(folder)) Directory.Delete(folder, false);
-                        Move(parent, folder);
+                        Move(copy, folder);
                     }
                     catch
                     {
-                        if (Directory.Exists(parent)) Remove(parent);
+                        if (Directory.Exists(copy)) Remove(copy);
                         throw;
                     }
                 }
@@ -738,9 +738,9 @@ namespace Bbr.Setup
                     }
                     if (!replacements.ContainsKey("boom_boom_rocket.toml")) FreshConfig(stage, replacements);
                     var manifest = NewManifest();
-                    string saveRoot = Path.Combine(sourceResources, "userdata", "0000000000000000", "5841086A", "00000002");
-                    if (Directory.Exists(saveRoot))
-                        manifest.dlc = Directory.GetDirectories(saveRoot).Select(Path.GetFileName)
+                    string dlcRoot = Path.Combine(sourceResources, "userdata", "0000000000000000", "5841086A", "00000002");
+                    if (Directory.Exists(dlcRoot))
+                        manifest.dlc = Directory.GetDirectories(dlcRoot).Select(Path.GetFileName)
                             .Select(n => n.Length >= 40 ? n.Substring(0, 40) : n).ToArray();
                     AddManifest(stage, replacements, manifest);
                     Commit(stage, replacements, cancel);
